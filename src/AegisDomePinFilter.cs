@@ -39,6 +39,15 @@ namespace AegisDome
                 s_pinUpdateRequiredField.SetValue(Minimap.instance, true);
             }
 
+            ApplyVisibility();
+            Player.m_localPlayer?.Message(MessageHud.MessageType.TopLeft, IsVisible ? AegisDomePlugin.T("AegisDome pins are shown", "Метки AegisDome отображаются", "Мітки AegisDome відображаються", "Marcadores de AegisDome visibles") : AegisDomePlugin.T("AegisDome pins are hidden", "Метки AegisDome скрыты", "Мітки AegisDome приховані", "Marcadores de AegisDome ocultos"), 0, null);
+        }
+
+        /// <summary>
+        /// Hides or shows every AegisDome pin to match IsVisible.
+        /// </summary>
+        public static void ApplyVisibility()
+        {
             if (Minimap.instance != null && s_pinsField != null)
             {
                 var pinsList = s_pinsField.GetValue(Minimap.instance) as List<Minimap.PinData>;
@@ -84,8 +93,6 @@ namespace AegisDome
                     }
                 }
             }
-
-            Player.m_localPlayer?.Message(MessageHud.MessageType.TopLeft, IsVisible ? AegisDomePlugin.T("AegisDome pins are shown", "Метки AegisDome отображаются", "Мітки AegisDome відображаються", "Marcadores de AegisDome visibles") : AegisDomePlugin.T("AegisDome pins are hidden", "Метки AegisDome скрыты", "Мітки AegisDome приховані", "Marcadores de AegisDome ocultos"), 0, null);
         }
     }
 }
