@@ -275,6 +275,7 @@ namespace UnityEngine
                 if (what != "")
                 {
                     System.Console.WriteLine($"[{what}] {original.name} at ({p.x:F1}, {p.z:F1})");
+                    foreach (ParticleSystem ps in copy.GetComponentsInChildren<ParticleSystem>()) ps.Play();
                     DestroyLater(copy, 2f);
                 }
             }

@@ -84,8 +84,9 @@ public static class Game
 
     private static GameObject Prefab(string name, params Type[] components)
     {
-        var go = new GameObject(name, components);
+        var go = new GameObject(name);
         go.transform.SetParent(Engine.PrefabRoot.transform, false);
+        foreach (Type t in components) go.AddComponent(t);
         return go;
     }
 

@@ -32,7 +32,7 @@ public static class Host
     }
 
     /// <summary>Text as the player reads it: rich-text tags taken out.</summary>
-    internal static string Plain(string text) => Regex.Replace(text ?? "", "<[^>]*>", "");
+    internal static string Plain(string text) => Regex.Replace(text ?? "", "</?(b|i|u|s|color|size|alpha|align|mark)(=[^>]*)?>", "");
 
     private static string At(Vector3 p) => string.Format(CultureInfo.InvariantCulture, "({0:F1}, {1:F1})", p.x, p.z);
 
