@@ -78,11 +78,11 @@ namespace AegisDome
         // Harmony Postfix for player object placements
         [HarmonyPatch(typeof(Player), "PlacePiece")]
         [HarmonyPostfix]
-        public static void Player_PlacePiece_Postfix(Piece piece)
+        public static void Player_PlacePiece_Postfix(Piece piece, Vector3 pos)
         {
             if (piece != null && piece.name.StartsWith("AegisDome_Runestone", StringComparison.Ordinal))
             {
-                PlaySFX("sfx_malicious_ice_break", piece.transform.position);
+                PlaySFX("sfx_malicious_ice_break", pos);
             }
         }
 
@@ -697,11 +697,11 @@ namespace AegisDome
             foreach (AegisDomeStone stone in stones)
             {
                 stone.SetNoCost(enableInfinite);
-                modifiedCount++;
+                // A stone whose zone is registered is counted in the registry loop below.
+                ZNetView nview = stone.GetComponentInParent<ZNetView>();
+                if (nview == null || nview.GetZDO() == null || !HasZone(nview.GetZDO().m_uid)) modifiedCount++;
             }
 
-            // Loaded stones are counted in the first loop and registry zones again here, so the
-            // returned count can include the same stone twice.
             foreach (var pair in s_activeZones)
             {
                 pair.Value.IsNoCost = enableInfinite;
