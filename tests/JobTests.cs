@@ -34,6 +34,7 @@ namespace AegisDome.Tests
             Assert.Contains("Consumption: 1.00 sec/sec", output);
             Assert.Contains("Status: Dome INACTIVE", output);
             Assert.Contains("AegisDome_Runestone(Clone) at (20.0, 20.0): piece", output);
+            Assert.Empty(UnityEngine.Object.FindObjectsByType<RuneStone>(UnityEngine.FindObjectsSortMode.None));
         }
 
         [Fact]
@@ -146,8 +147,8 @@ namespace AegisDome.Tests
         {
             using var game = new GameSession();
             game.Zone(0, 0, 40);
-            // The saved square is four lines of two triangles on each map.
-            Assert.Contains("AegisDome_MapGraphic_Small (AegisDomeMapGraphic): 8 triangles", game.Run("screen"));
+            // A new map gets its outlines from the start: four lines of two triangles.
+            Assert.Contains("AegisDome_MapGraphic_Small (AegisDomeMapGraphic): 8 triangles", game.Run("logout", "login", "wait 1", "screen"));
             // Two points left after a right click: two markers, the line between them and the
             // rubber band out to the pointer.
             string drawing = game.Run("use", "press PencilSquareBtn", "click -20 -20", "click 20 -20", "click 20 20", "rclick 60 60", "screen");
