@@ -240,20 +240,6 @@ namespace UnityEngine
             }
         }
 
-        internal static T Instantiate<T>(T original, Vector3? position, Quaternion? rotation) where T : Object
-        {
-            if (original is GameObject go) return (T)(Object)Clone(go, null, position, rotation);
-            if (original is Component c)
-            {
-                GameObject copy = Clone(c.gameObject, null, position, rotation);
-                return (T)(Object)copy.m_components[c.gameObject.m_components.IndexOf(c)];
-            }
-            var plain = (T)Activator.CreateInstance(original.GetType(), true)!;
-            CopyFields(original, plain, new Dictionary<Object, Object>());
-            plain.name = original.name + "(Clone)";
-            return plain;
-        }
-
         /// <summary>Copies the object with its children and component fields, then wakes it where it lands.</summary>
         internal static GameObject Clone(GameObject original, Transform? parent, Vector3? position, Quaternion? rotation)
         {
@@ -261,7 +247,7 @@ namespace UnityEngine
             GameObject copy = CopyHierarchy(original, map);
             foreach (KeyValuePair<Object, Object> pair in map)
             {
-                if (pair.Key is Component from) CopyFields(from, pair.Value, map);
+                if (pair.Key is Component from) CopyFields(from, (Component)pair.Value, map);
             }
             copy.name = original.name + "(Clone)";
             copy.transform.SetParentQuiet(parent);
@@ -305,7 +291,7 @@ namespace UnityEngine
             return copy;
         }
 
-        private static void CopyFields(Object from, Object to, Dictionary<Object, Object> map)
+        private static void CopyFields(Component from, Component to, Dictionary<Object, Object> map)
         {
             for (Type? t = from.GetType(); t != null && t != typeof(Object); t = t.BaseType)
             {

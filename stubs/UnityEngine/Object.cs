@@ -49,11 +49,7 @@ namespace UnityEngine
 
         public override int GetHashCode() => m_id;
 
-        public override string ToString() => name;
-
-        public static T Instantiate<T>(T original) where T : Object => Engine.Instantiate(original, null, null);
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Engine.Instantiate(original, position, rotation);
+        public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation) => Engine.Clone(original, null, position, rotation);
 
         public static void Destroy(Object obj) => Destroy(obj, 0f);
 
@@ -96,10 +92,6 @@ namespace UnityEngine
         [NonSerialized] internal bool m_keep;
         [NonSerialized] internal bool m_destroying;
         public int layer;
-
-        public GameObject() : this("New Game Object")
-        {
-        }
 
         public GameObject(string name, params Type[] components)
         {

@@ -16,21 +16,9 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None,
         Escape,
-        Return,
-        Space,
-        Tab,
         E,
-        M,
-        Alpha1,
-        Alpha2,
-        Alpha3,
-        Alpha4,
-        Alpha5,
-        Alpha6,
-        Alpha7,
-        Alpha8
+        M
     }
 
     public static class Input
