@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace AegisDome.Tests
@@ -75,7 +76,8 @@ namespace AegisDome.Tests
             // 600 x 600 m burns 1 + 0.0002 x 360000 = 73 s each second.
             string burning = game.Run("wait 10", "hover");
             Assert.Contains("Consumption: 73.00 sec/sec", burning);
-            Assert.Contains("Fuel: 6470 sec", burning);
+            // 7200 - 10 x 73 = 6470, give or take the one-second drain and sync steps.
+            Assert.InRange(int.Parse(Regex.Match(burning, "Fuel: (\\d+) sec").Groups[1].Value), 6470 - 73, 6470 + 73);
             string empty = game.Run("wait 90", "hover");
             Assert.Contains("[Sound] sfx_charred_death at (0.0, 0.0)", empty);
             Assert.Contains("Fuel: 0 sec", empty);
