@@ -30,9 +30,7 @@ namespace UnityEngine
         public void SetParent(Transform? newParent, bool worldPositionStays = true)
         {
             Vector3 world = position;
-            m_parent?.m_children.Remove(this);
-            m_parent = newParent;
-            newParent?.m_children.Add(this);
+            SetParentQuiet(newParent);
             if (worldPositionStays) position = world;
             Engine.Refresh(gameObject);
         }

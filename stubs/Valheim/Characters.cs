@@ -230,7 +230,6 @@ public class ObjectDB : MonoBehaviour
     /// <summary>The game's item prefabs, built with the vanilla content.</summary>
     private static readonly List<GameObject> s_itemPrefabs = new List<GameObject>();
     public List<StatusEffect> m_StatusEffects = new List<StatusEffect>();
-    public List<GameObject> m_items = new List<GameObject>();
 
     internal static void AddItemPrefab(GameObject prefab) => s_itemPrefabs.Add(prefab);
 
@@ -241,15 +240,12 @@ public class ObjectDB : MonoBehaviour
     private void Awake()
     {
         instance = this;
-        m_items.AddRange(s_itemPrefabs);
     }
 
     private void OnDestroy()
     {
         instance = null;
     }
-
-    public GameObject? GetItemPrefab(string name) => m_items.Find(p => p.name == name);
 
     public StatusEffect? GetStatusEffect(int nameHash) => m_StatusEffects.Find(se => se.NameHash() == nameHash);
 }

@@ -140,7 +140,7 @@ public static class Host
 
     private static void Give(Player player, string item, int amount)
     {
-        GameObject? prefab = ObjectDB.instance!.GetItemPrefab(item);
+        GameObject? prefab = ObjectDB.FindItemPrefab(item);
         if (prefab == null) System.Console.WriteLine($"No item {item}.");
         else player.GetInventory().AddItem(prefab, amount);
     }
