@@ -81,6 +81,7 @@ namespace AegisDome
                                 if (pin.m_uiElement != null && !pin.m_uiElement.gameObject.activeSelf) pin.m_uiElement.gameObject.SetActive(true);
                                 if (pin.m_NamePinData != null)
                                 {
+                                    if (pin.m_NamePinData.PinNameGameObject != null && !pin.m_NamePinData.PinNameGameObject.activeSelf) pin.m_NamePinData.PinNameGameObject.SetActive(true);
                                     TMP_Text? txt = pin.m_NamePinData.PinNameText;
                                     if (txt != null)
                                     {

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -142,6 +143,12 @@ namespace AegisDome.Tests
             string shown = game.Run("press AegisDome_RunestonePinBtn", "pins");
             Assert.Contains("[HUD TopLeft] AegisDome pins are shown", shown);
             Assert.Contains("Pin \"AegisDome\" at (0.0, 0.0), icon 64x64, shown", shown);
+
+            // Before the map's next refresh, showing again brings the pin names back as well.
+            AegisDomePinFilter.ToggleVisibility();
+            AegisDomePinFilter.ToggleVisibility();
+            var pins = (List<Minimap.PinData>)HarmonyLib.AccessTools.Field(typeof(Minimap), "m_pins").GetValue(Minimap.instance)!;
+            Assert.All(pins, pin => Assert.True(pin.m_NamePinData!.PinNameGameObject!.activeSelf));
         }
 
         [Fact]
