@@ -89,6 +89,14 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>The twin of Wake: a behaviour that had OnEnable gets OnDisable.</summary>
+        internal static void Disable(Behaviour b)
+        {
+            if (!b.m_onEnabled) return;
+            b.m_onEnabled = false;
+            Call(b, "OnDisable");
+        }
+
         /// <summary>Brings every component below this object in line with its active state.</summary>
         internal static void Refresh(GameObject go)
         {
@@ -98,11 +106,7 @@ namespace UnityEngine
             {
                 if (c is not Behaviour b || b.m_destroyed) continue;
                 if (active) Wake(b);
-                else if (b.m_onEnabled)
-                {
-                    b.m_onEnabled = false;
-                    Call(b, "OnDisable");
-                }
+                else Disable(b);
             }
             foreach (Transform child in go.transform.m_children.ToArray())
             {
@@ -188,11 +192,7 @@ namespace UnityEngine
                 Component[] components = go.m_components.ToArray();
                 foreach (Component c in components)
                 {
-                    if (c is Behaviour b && b.m_onEnabled)
-                    {
-                        b.m_onEnabled = false;
-                        Call(b, "OnDisable");
-                    }
+                    if (c is Behaviour b) Disable(b);
                 }
                 foreach (Component c in components)
                 {
@@ -208,11 +208,7 @@ namespace UnityEngine
             {
                 if (component is Behaviour b)
                 {
-                    if (b.m_onEnabled)
-                    {
-                        b.m_onEnabled = false;
-                        Call(b, "OnDisable");
-                    }
+                    Disable(b);
                     if (b.m_awoken) Call(b, "OnDestroy");
                 }
                 if (component is MonoBehaviour mb) CancelInvokes(mb);

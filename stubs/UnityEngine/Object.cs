@@ -223,11 +223,7 @@ namespace UnityEngine
                 if (m_enabled == value) return;
                 m_enabled = value;
                 if (value) Engine.Wake(this);
-                else if (m_onEnabled)
-                {
-                    m_onEnabled = false;
-                    Engine.Call(this, "OnDisable");
-                }
+                else Engine.Disable(this);
             }
         }
 
