@@ -44,7 +44,7 @@ namespace AegisDome
         {
             // The ZNetView may sit on a parent object, so both places are searched.
             m_nview = this.GetComponent<ZNetView>() ?? this.GetComponentInParent<ZNetView>();
-            if ((UnityEngine.Object)m_nview != null && m_nview.GetZDO() != null)
+            if (m_nview != null && m_nview.GetZDO() != null)
             {
                 // The ZDOID is cached here because the ZDO may be gone by the time OnDestroy runs
                 // cleanup.
@@ -52,7 +52,7 @@ namespace AegisDome
             }
 
             WearNTear wnt = this.GetComponent<WearNTear>();
-            if ((UnityEngine.Object)wnt != null)
+            if (wnt != null)
             {
                 wnt.m_onDestroyed += OnPieceDestroyed;
             }
@@ -76,7 +76,7 @@ namespace AegisDome
         {
             CancelInvoke();
             WearNTear wnt = this.GetComponent<WearNTear>();
-            if ((UnityEngine.Object)wnt != null)
+            if (wnt != null)
             {
                 wnt.m_onDestroyed -= OnPieceDestroyed;
             }
@@ -115,7 +115,7 @@ namespace AegisDome
         private void Start()
         {
             // Retried here because the ZDO may not yet be attached when Awake runs.
-            if (m_zdoid.IsNone() && (UnityEngine.Object)m_nview != null && m_nview.GetZDO() != null)
+            if (m_zdoid.IsNone() && m_nview != null && m_nview.GetZDO() != null)
             {
                 m_zdoid = m_nview.GetZDO().m_uid;
             }
@@ -155,7 +155,7 @@ namespace AegisDome
 
         public string GetHoverText()
         {
-            if ((UnityEngine.Object)m_nview == null || !m_nview.IsValid()) return "";
+            if (m_nview == null || !m_nview.IsValid()) return "";
 
             // The text is rebuilt at most every 0.25 s, because hover text is requested every
             // frame.
@@ -250,7 +250,7 @@ namespace AegisDome
         /// </summary>
         public void EnsureOwnership()
         {
-            if ((UnityEngine.Object)m_nview != null && m_nview.IsValid() && !m_nview.IsOwner())
+            if (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner())
             {
                 m_nview.ClaimOwnership();
             }
@@ -354,7 +354,7 @@ namespace AegisDome
                     if (area <= 0f)
                     {
                         area = SafeZoneGeometry.CalculatePolygonAreaXZ(m_polygonXZ);
-                        if ((UnityEngine.Object)m_nview != null && m_nview.IsOwner()) zdo.Set(HashArea, area);
+                        if (m_nview != null && m_nview.IsOwner()) zdo.Set(HashArea, area);
                     }
                 }
                 m_polygonArea = area;

@@ -32,8 +32,8 @@ namespace AegisDome
         {
             if (minimap == null) return Vector3.zero;
             int halfTexture = minimap.m_textureSize / 2;
-            float x = (mx * (float)minimap.m_textureSize - (float)halfTexture) * minimap.m_pixelSize;
-            float z = (my * (float)minimap.m_textureSize - (float)halfTexture) * minimap.m_pixelSize;
+            float x = (mx * minimap.m_textureSize - halfTexture) * minimap.m_pixelSize;
+            float z = (my * minimap.m_textureSize - halfTexture) * minimap.m_pixelSize;
             return new Vector3(x, 0f, z);
         }
 
