@@ -33,7 +33,7 @@ namespace AegisDome
         private static float s_fuelDrainTimer = 0f;
 
         // Cached hash of the spawn visual effect prefab
-        private static readonly int VFX_SPAWN_SMALL_HASH = StringExtensionMethods.GetStableHashCode("vfx_spawn_small");
+        private static readonly int VFX_SPAWN_SMALL_HASH = "vfx_spawn_small".GetStableHashCode();
 
         // Recalculates the global activation bounding box from all active zones
         public static void RecalculateGlobalBounds()
@@ -204,7 +204,7 @@ namespace AegisDome
             GameObject sfxPrefab = ZNetScene.instance.GetPrefab(VFX_SPAWN_SMALL_HASH);
             if (sfxPrefab != null)
             {
-                GameObject instance = UnityEngine.Object.Instantiate(sfxPrefab, position, Quaternion.identity);
+                UnityEngine.Object.Instantiate(sfxPrefab, position, Quaternion.identity);
             }
         }
 
