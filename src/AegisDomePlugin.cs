@@ -72,7 +72,7 @@ namespace AegisDome
             // runestone.
             PrefabManager.OnVanillaPrefabsAvailable += RegisterAegisDomePiece;
             SceneManager.sceneUnloaded += OnSceneUnloaded;
-            Log.LogInfo("AegisDome v1.5.2 initialized successfully.");
+            Log.LogInfo($"AegisDome v{PluginVersion} initialized successfully.");
 
             CommandManager.Instance.AddConsoleCommand(new AegisDomeConsoleCommand());
         }

@@ -80,7 +80,7 @@ namespace AegisDome
         [HarmonyPostfix]
         public static void Player_PlacePiece_Postfix(Piece piece, Vector3 pos)
         {
-            if (piece != null && piece.name.StartsWith("AegisDome_Runestone", StringComparison.Ordinal))
+            if (piece != null && piece.name.StartsWith(AegisDomePlugin.PiecePrefabName, StringComparison.Ordinal))
             {
                 PlaySFX("sfx_malicious_ice_break", pos);
             }
