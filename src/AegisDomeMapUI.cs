@@ -264,7 +264,7 @@ namespace AegisDome
     }
 
     // ────────────────────────────────────────────────────────
-    // 2. AegisDomeCloudOrbGraphic: Annular cloud ring textured with the map's cloud/fog texture
+    // AegisDomeCloudOrbGraphic: Annular cloud ring textured with the map's cloud/fog texture
     // ────────────────────────────────────────────────────────
     public class AegisDomeCloudOrbGraphic : MaskableGraphic
     {
@@ -425,7 +425,7 @@ namespace AegisDome
     }
 
     // ────────────────────────────────────────────────────────
-    // 3. AegisDomeMiniMapGraphic: MaskableGraphic drawing zone paths on top of the minimap
+    // AegisDomeMiniMapGraphic: MaskableGraphic drawing zone paths inside the editor panel's cloud orb
     // ────────────────────────────────────────────────────────
     public class AegisDomeMiniMapGraphic : MaskableGraphic
     {
@@ -544,7 +544,7 @@ namespace AegisDome
     }
 
     // ────────────────────────────────────────────────────────
-    // 4. Minimap Marker Filter Button Click Behavior
+    // Minimap Marker Filter Button Click Behavior
     // ────────────────────────────────────────────────────────
     public class AegisDomePinFilterButton : MonoBehaviour, IPointerClickHandler
     {

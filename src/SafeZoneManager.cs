@@ -505,7 +505,6 @@ namespace AegisDome
         public static bool HasZone(ZDOID zdoid) => s_activeZones.ContainsKey(zdoid);
 
         // Registers or updates a safe zone in the O(1) registry.
-        // Now supports variable polygons with precise AABB rect optimization.
         public static void RegisterZone(ZDOID zdoid, Vector3 stonePos, Vector2[] polygonXZ, float area, float fuel, bool isActive, bool isNoCost = false)
         {
             // A degenerate polygon is treated as removal, so the registry never holds a zone with
