@@ -15,8 +15,8 @@ namespace AegisDome
     /// </summary>
     public static class SafeZoneManager
     {
-        // Dictionary of active safe zones mapping the unique network ZDOID to SafeZoneData
-        private static readonly Dictionary<ZDOID, SafeZoneData> s_activeZones = new Dictionary<ZDOID, SafeZoneData>();
+        // Dictionary of registered safe zones, active or not, mapping the unique network ZDOID to SafeZoneData
+        private static readonly Dictionary<ZDOID, SafeZoneData> s_zones = new Dictionary<ZDOID, SafeZoneData>();
 
         // Timer for the SE_AegisDome status effect refresh loop
         private static float s_statusEffectTimer = 0f;
@@ -41,7 +41,7 @@ namespace AegisDome
             bool first = true;
             float globalMinX = 0f, globalMaxX = 0f, globalMinZ = 0f, globalMaxZ = 0f;
 
-            foreach (SafeZoneData data in s_activeZones.Values)
+            foreach (SafeZoneData data in s_zones.Values)
             {
                 // Inactive zones are skipped, so a depleted zone stops widening the global box.
                 // Any change to IsActive must be followed by a call to this method, or the box
@@ -312,7 +312,7 @@ namespace AegisDome
             if (Minimap.instance == null) return;
 
             // Refresh via the global registry to definitively ensure pins exist and are tracked for all active zones
-            foreach (KeyValuePair<ZDOID, SafeZoneData> pair in s_activeZones)
+            foreach (KeyValuePair<ZDOID, SafeZoneData> pair in s_zones)
             {
                 EnsurePin(pair.Key, pair.Value.StonePosition);
             }
@@ -321,11 +321,11 @@ namespace AegisDome
         // Owner-only drain step (fuel consumption) synchronized to network seconds rate
         private static void DrainFuelStep(float deltaSeconds)
         {
-            if (s_activeZones.Count == 0) return;
+            if (s_zones.Count == 0) return;
 
             bool isAnyDeactivated = false;
 
-            foreach (SafeZoneData zone in s_activeZones.Values)
+            foreach (SafeZoneData zone in s_zones.Values)
             {
                 if (!zone.IsActive) continue;
 
@@ -486,7 +486,7 @@ namespace AegisDome
         {
             if (Minimap.instance == null || zdoid.IsNone()) return;
 
-            if (s_activeZones.TryGetValue(zdoid, out SafeZoneData existing))
+            if (s_zones.TryGetValue(zdoid, out SafeZoneData existing))
             {
                 // The pin is created only once. A moved stone keeps its pin at the old position.
                 if (existing.MapPin == null)
@@ -502,7 +502,7 @@ namespace AegisDome
         }
 
         // Checks if there is already an active zone registered for the given network ZDOID
-        public static bool HasZone(ZDOID zdoid) => s_activeZones.ContainsKey(zdoid);
+        public static bool HasZone(ZDOID zdoid) => s_zones.ContainsKey(zdoid);
 
         // Registers or updates a safe zone in the O(1) registry.
         public static void RegisterZone(ZDOID zdoid, Vector3 stonePos, Vector2[] polygonXZ, float area, float fuel, bool isActive, bool isNoCost = false)
@@ -515,7 +515,7 @@ namespace AegisDome
                 return;
             }
 
-            if (s_activeZones.TryGetValue(zdoid, out SafeZoneData existingData))
+            if (s_zones.TryGetValue(zdoid, out SafeZoneData existingData))
             {
                 // This compares array references, not contents. A new array with the same points
                 // still rebuilds the bounds. The same array mutated in place keeps its old
@@ -559,7 +559,7 @@ namespace AegisDome
                     VisualObject = null
                 };
 
-                s_activeZones[zdoid] = newData;
+                s_zones[zdoid] = newData;
                 UpdateVisualState(newData);
 
                 // Create the map pin immediately for server/host
@@ -606,7 +606,7 @@ namespace AegisDome
         // Syncs VFX state for all zones
         public static void UpdateAllVisualEffects()
         {
-            foreach (SafeZoneData data in s_activeZones.Values)
+            foreach (SafeZoneData data in s_zones.Values)
             {
                 if (data.VisualObject != null)
                 {
@@ -652,7 +652,7 @@ namespace AegisDome
             // Fallback to global ZDO map search
             ZDOID closestZoneZdoid = ZDOID.None;
             float minDist = float.MaxValue;
-            foreach (var pair in s_activeZones)
+            foreach (var pair in s_zones)
             {
                 float dist = Vector3.Distance(playerPos, pair.Value.StonePosition);
                 if (dist < minDist)
@@ -662,7 +662,7 @@ namespace AegisDome
                 }
             }
 
-            if (!closestZoneZdoid.IsNone() && s_activeZones.TryGetValue(closestZoneZdoid, out SafeZoneData zone))
+            if (!closestZoneZdoid.IsNone() && s_zones.TryGetValue(closestZoneZdoid, out SafeZoneData zone))
             {
                 zone.IsNoCost = enableInfinite;
                 // Turning no-cost on also re-lights the zone. Turning it off leaves IsActive as it
@@ -701,7 +701,7 @@ namespace AegisDome
                 if (nview == null || nview.GetZDO() == null || !HasZone(nview.GetZDO().m_uid)) modifiedCount++;
             }
 
-            foreach (var pair in s_activeZones)
+            foreach (var pair in s_zones)
             {
                 pair.Value.IsNoCost = enableInfinite;
                 if (enableInfinite && pair.Value.PolygonXZ != null && pair.Value.PolygonXZ.Length >= 3)
@@ -730,7 +730,7 @@ namespace AegisDome
         // Explicit removal on runestone destruction or fuel depletion
         public static void UnregisterZone(ZDOID zdoid)
         {
-            if (s_activeZones.TryGetValue(zdoid, out SafeZoneData data))
+            if (s_zones.TryGetValue(zdoid, out SafeZoneData data))
             {
                 // Cleanup native map pin
                 if (data.MapPin != null && Minimap.instance != null)
@@ -746,7 +746,7 @@ namespace AegisDome
                     data.VisualObject = null;
                 }
 
-                s_activeZones.Remove(zdoid);
+                s_zones.Remove(zdoid);
                 RecalculateGlobalBounds();
             }
         }
@@ -757,7 +757,7 @@ namespace AegisDome
             // Remove every tracked map pin from the Minimap
             if (Minimap.instance != null)
             {
-                foreach (var pair in s_activeZones)
+                foreach (var pair in s_zones)
                 {
                     if (pair.Value.MapPin != null)
                     {
@@ -768,7 +768,7 @@ namespace AegisDome
             }
 
             // Destroy all managed GameObjects
-            foreach (var pair in s_activeZones)
+            foreach (var pair in s_zones)
             {
                 if (pair.Value.VisualObject != null)
                 {
@@ -776,7 +776,7 @@ namespace AegisDome
                 }
             }
 
-            s_activeZones.Clear();
+            s_zones.Clear();
             // The dictionary is emptied directly rather than through UnregisterZone. The bounds
             // flag has to be cleared here by hand so lookups do not test against a stale box.
             s_hasActiveBounds = false;
@@ -785,7 +785,7 @@ namespace AegisDome
         // Modifies visibility toggle for standard map pin list
         public static void SetZoneVisibility(ZDOID zdoid, bool visible)
         {
-            if (s_activeZones.TryGetValue(zdoid, out SafeZoneData data))
+            if (s_zones.TryGetValue(zdoid, out SafeZoneData data))
             {
                 data.IsVisibleOnMap = visible;
             }
@@ -798,7 +798,7 @@ namespace AegisDome
             foundZone = null;
 
             // Ultra-fast O(1) rejection if no zones are active
-            if (!s_hasActiveBounds || s_activeZones.Count == 0) return false;
+            if (!s_hasActiveBounds || s_zones.Count == 0) return false;
 
             Vector2 pos2D = new Vector2(worldPos.x, worldPos.z);
 
@@ -809,7 +809,7 @@ namespace AegisDome
                 return false;
             }
 
-            foreach (SafeZoneData data in s_activeZones.Values)
+            foreach (SafeZoneData data in s_zones.Values)
             {
                 // Even inside the global box, zones that have been switched off are skipped. This
                 // matches the filter in RecalculateGlobalBounds.
@@ -964,7 +964,7 @@ namespace AegisDome
         // Continuous 1.0s over-time creature cleanup inside safe zones (with alternative AABB checks)
         private static void UpdateHostileDespawn()
         {
-            if (!s_hasActiveBounds || s_activeZones.Count == 0) return;
+            if (!s_hasActiveBounds || s_zones.Count == 0) return;
 
             List<Character> allChars = Character.GetAllCharacters();
             if (allChars == null || allChars.Count == 0) return;
@@ -993,6 +993,6 @@ namespace AegisDome
         /// This returns the live dictionary. Any change made through it skips the bounds
         /// recalculation.
         /// </summary>
-        public static Dictionary<ZDOID, SafeZoneData> GetAllZones() => s_activeZones;
+        public static Dictionary<ZDOID, SafeZoneData> GetAllZones() => s_zones;
     }
 }
